@@ -1,0 +1,7 @@
+namespace Devices
+{
+    internal enum CM_LOCATE_DEVNODE : uint
+    {
+        NORMAL = 0x0,
+    }
+}
