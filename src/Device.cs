@@ -80,9 +80,12 @@ namespace Devices
 
         public void RequestSafeRemoval()
         {
-            // The result is used without a null check, so this throws when no device on the chain
-            // requires safe removal.
             var device = GetSelfOrAncestorRequiringSafeRemoval();
+            // Null when neither this device nor an ancestor requires safe removal.
+            if (device == null)
+            {
+                throw new InvalidOperationException(string.Format("\"{0}\" has nothing that requires safe removal.", DisplayName));
+            }
             // Devices that expect surprise removal are ejected; all others go through
             // query-and-remove of their subtree.
             if (device.RemovalPolicy.HasFlag(CM_REMOVAL_POLICY.CM_REMOVAL_POLICY_EXPECT_SURPRISE_REMOVAL))
