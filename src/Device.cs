@@ -433,14 +433,14 @@ namespace Devices
             {
                 // The size comes back in bytes; halving it gives the UTF-16 character count, so 40
                 // bytes gives 20 chars.
-                var name = new char[bufferSize / 2];
-                cr = Native.NativeMethods.CM_Get_DevNode_Property(DevNode, propertyKey, out propType, name, ref bufferSize);
+                var buffer = new char[bufferSize / 2];
+                cr = Native.NativeMethods.CM_Get_DevNode_Property(DevNode, propertyKey, out propType, buffer, ref bufferSize);
                 if (cr != CR.SUCCESS)
                 {
                     Trace.TraceError("CM_Get_DevNode_Property value error: {0}.", cr);
                     throw new DeviceException(cr);
                 }
-                return StringList.ToArray(name);
+                return StringList.ToArray(buffer);
             }
             else if (cr == CR.NO_SUCH_VALUE)
             {
